@@ -854,7 +854,7 @@ namespace ScissorLift
                 // nothing.
                 s_piece = piece;
                 // Says whether the lift's part list is left out of Jotunn's prefab check.
-                FieldInfo parts = typeof(Lift).GetField("m_parts", BindingFlags.Instance | BindingFlags.Public);
+                FieldInfo parts = typeof(Lift).GetField("m_parts", BindingFlags.Instance | BindingFlags.NonPublic);
                 Log.LogInfo("Scissor lift added (" + Recipe.Value + "; built from " + baseName + "; its part list " + (parts != null && parts.IsNotSerialized ? "is left out of" : "is NOT left out of") + " Jotunn's prefab check).");
             }
             catch (Exception e)
