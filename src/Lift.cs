@@ -1802,7 +1802,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         }
 
         SyncRamps();
-        if (walkable && Math.Abs(m_rampsFor - bottom) > 0.001f)
+        if (walkable && !(Math.Abs(m_rampsFor - bottom) <= 0.001f))
         {
             PlaceRamps(bottom);
         }

@@ -6,8 +6,9 @@ using UnityEngine;
 
 public static class GameWorld
 {
-    // The inactive root holding every prefab (Jotunn's clones go here too).
+    // The inactive root holding this world's prefabs (Jotunn's clones); the game's own are kept in s_assets.
     public static GameObject Prefabs { get; private set; }
+    private static GameObject s_assets;
 
     public static void Create()
     {
@@ -21,9 +22,65 @@ public static class GameWorld
         Prefabs = new GameObject("Prefabs");
         Prefabs.SetActive(false);
 
+        // The game's own prefabs are assets: made with the first world, they outlive it and serve every later one, as
+        // in the game, where a plugin may keep them for the whole session.
+        if (s_assets == null)
+        {
+            s_assets = new GameObject("Assets");
+            s_assets.SetActive(false);
+            UnityEngine.Object.DontDestroyOnLoad(s_assets);
+            MakeAssets();
+        }
+
+        for (int i = 0; i < s_assets.transform.childCount; i++)
+        {
+            GameObject asset = s_assets.transform.GetChild(i).gameObject;
+            if (asset.GetComponent<ItemDrop>() != null)
+            {
+                db.m_items.Add(asset);
+            }
+
+            if (asset.GetComponent<ZNetView>() != null)
+            {
+                ZNetScene.instance.m_prefabs.Add(asset);
+            }
+        }
+
+        GameObject ground = Node("Ground", null, "terrain");
+        BoxCollider floor = ground.AddComponent<BoxCollider>();
+        floor.size = new Vector3(200f, 1f, 200f);
+        floor.center = new Vector3(0f, -0.5f, 0f);
+
+        GameObject hud = new GameObject("Hud", typeof(RectTransform));
+        hud.AddComponent<TextInput>();
+        hud.AddComponent<Chat>();
+        KeyHints hints = Ui("KeyHints", hud.transform, null).AddComponent<KeyHints>();
+        hints.m_combatHints = Ui("CombatHints", hints.transform, null);
+        Transform keyboard = Ui("Keyboard", hints.m_combatHints.transform, null).transform;
+        foreach (string[] hint in new[] { new[] { "PrimaryAttack", "Attack", "Attack" }, new[] { "SecondaryAttack", "Block", "SecondaryAttack" } })
+        {
+            Transform h = Ui(hint[0], keyboard, null).transform;
+            Ui("Text", h, hint[1]);
+            Ui("Key", h, ZInput.instance.GetBoundKeyString(hint[2]));
+        }
+
+        Node("GameCamera", null, null).AddComponent<GameCamera>();
+        GameObject player = Node("Player", null, "character");
+        player.AddComponent<ZNetView>();
+        player.AddComponent<Rigidbody>().isKinematic = false;
+        CapsuleCollider capsule = player.AddComponent<CapsuleCollider>();
+        capsule.radius = 0.4f;
+        capsule.height = 1.8f;
+        capsule.center = new Vector3(0f, 0.9f, 0f);
+        Player.m_localPlayer = player.AddComponent<Player>();
+        LookAt(new Vector3(0f, 1.6f, 10f));
+    }
+
+    private static void MakeAssets()
+    {
         foreach (string name in new[] { "Wood", "FineWood", "Iron", "Resin", "Coal" })
         {
-            GameObject item = Node(name, Prefabs.transform, "item");
+            GameObject item = Node(name, s_assets.transform, "item");
             item.AddComponent<ZNetView>();
             item.AddComponent<Rigidbody>();
             item.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
@@ -31,8 +88,6 @@ public static class GameWorld
             data.m_shared.m_name = "$item_" + name.ToLowerInvariant();
             data.m_shared.m_maxStackSize = 50;
             data.m_dropPrefab = item;
-            db.m_items.Add(item);
-            ZNetScene.instance.m_prefabs.Add(item);
         }
 
         MakePiece("wood_floor", "piece", 2f, 0.1f, 2f);
@@ -63,35 +118,6 @@ public static class GameWorld
         AudioSource millLoop = Node("sfx_loop", mill.transform, "piece").AddComponent<AudioSource>();
         millLoop.clip = Clip("windmill_loop");
         mill.AddComponent<Windmill>().m_sfxLoops = new[] { millLoop };
-
-        GameObject ground = Node("Ground", null, "terrain");
-        BoxCollider floor = ground.AddComponent<BoxCollider>();
-        floor.size = new Vector3(200f, 1f, 200f);
-        floor.center = new Vector3(0f, -0.5f, 0f);
-
-        GameObject hud = new GameObject("Hud", typeof(RectTransform));
-        hud.AddComponent<TextInput>();
-        hud.AddComponent<Chat>();
-        KeyHints hints = Ui("KeyHints", hud.transform, null).AddComponent<KeyHints>();
-        hints.m_combatHints = Ui("CombatHints", hints.transform, null);
-        Transform keyboard = Ui("Keyboard", hints.m_combatHints.transform, null).transform;
-        foreach (string[] hint in new[] { new[] { "PrimaryAttack", "Attack", "Attack" }, new[] { "SecondaryAttack", "Block", "SecondaryAttack" } })
-        {
-            Transform h = Ui(hint[0], keyboard, null).transform;
-            Ui("Text", h, hint[1]);
-            Ui("Key", h, ZInput.instance.GetBoundKeyString(hint[2]));
-        }
-
-        Node("GameCamera", null, null).AddComponent<GameCamera>();
-        GameObject player = Node("Player", null, "character");
-        player.AddComponent<ZNetView>();
-        player.AddComponent<Rigidbody>().isKinematic = false;
-        CapsuleCollider capsule = player.AddComponent<CapsuleCollider>();
-        capsule.radius = 0.4f;
-        capsule.height = 1.8f;
-        capsule.center = new Vector3(0f, 0.9f, 0f);
-        Player.m_localPlayer = player.AddComponent<Player>();
-        LookAt(new Vector3(0f, 1.6f, 10f));
     }
 
     // Instantiates a scene prefab where the hammer would put it.
@@ -137,7 +163,7 @@ public static class GameWorld
     // A built piece: view, Piece, WearNTear and its look, a box standing on the origin with a piece material.
     private static GameObject MakePiece(string name, string layer, float x, float y, float z)
     {
-        GameObject go = Node(name, Prefabs.transform, layer);
+        GameObject go = Node(name, s_assets.transform, layer);
         go.AddComponent<ZNetView>();
         go.AddComponent<Piece>().m_name = name;
         WearNTear wear = go.AddComponent<WearNTear>();
@@ -146,14 +172,13 @@ public static class GameWorld
         box.size = new Vector3(x, y, z);
         box.center = new Vector3(0f, y * 0.5f, 0f);
         wear.m_new.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Custom/Piece")) { name = name };
-        ZNetScene.instance.m_prefabs.Add(go);
         return go;
     }
 
     // A sound effect: a prefab with an AudioSource and a ZSFX holding a clip.
     private static EffectList Sound(string name)
     {
-        GameObject go = Node(name, Prefabs.transform, null);
+        GameObject go = Node(name, s_assets.transform, null);
         go.AddComponent<AudioSource>();
         go.AddComponent<ZSFX>().m_audioClips = new[] { Clip(name) };
         return new EffectList { m_effectPrefabs = new[] { go } };

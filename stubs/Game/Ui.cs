@@ -95,18 +95,19 @@ public class Localization
     private static readonly Regex s_token = new Regex(@"\$\w+");
     private readonly Dictionary<string, string> m_words = new Dictionary<string, string>
     {
-        { "KEY_Forward", "Forward" }, { "KEY_Backward", "Backward" }, { "KEY_Left", "Left" }, { "KEY_Right", "Right" },
-        { "KEY_Run", "Run" }, { "KEY_Jump", "Jump" }, { "KEY_Use", "Use" }, { "KEY_AltPlace", "Alt place" },
         { "piece_noaccess", "You don't have access" }, { "msg_itsfull", "It's full" }, { "msg_added", "Added" },
         { "msg_donthaveany", "You don't have any" }, { "piece_smelter_add", "Add" }, { "piece_useitem", "Use item" },
         { "item_coal", "Coal" }, { "item_wood", "Wood" }, { "item_finewood", "Fine wood" }, { "item_iron", "Iron" },
         { "item_resin", "Resin" }
     };
 
-    // Known $tokens become English words; unknown ones stay as they are.
+    // $KEY_<button> becomes the key bound to that button, other known $tokens English words; unknown ones
+    // stay as they are.
     public string Localize(string text)
     {
-        return s_token.Replace(text, m => m_words.TryGetValue(m.Value.Substring(1), out string w) ? w : m.Value);
+        return s_token.Replace(text, m => m.Value.StartsWith("$KEY_") && ZInput.instance != null
+            ? ZInput.instance.GetBoundKeyString(m.Value.Substring(5))
+            : m_words.TryGetValue(m.Value.Substring(1), out string w) ? w : m.Value);
     }
 }
 

@@ -14,6 +14,8 @@ namespace UnityEngine
         internal static readonly List<MonoBehaviour> s_behaviours = new List<MonoBehaviour>();
         internal static readonly List<Collider> s_colliders = new List<Collider>();
         internal static readonly List<Rigidbody> s_bodies = new List<Rigidbody>();
+        // Roots marked DontDestroyOnLoad: Reset (a new scene) spares them.
+        internal static readonly List<GameObject> s_kept = new List<GameObject>();
 
         public static float FrameTime = 0.02f;
 
@@ -133,7 +135,7 @@ namespace UnityEngine
         {
             foreach (GameObject go in s_objects.ToArray())
             {
-                if (go != null && go.transform.parent == null)
+                if (go != null && go.transform.parent == null && !s_kept.Contains(go))
                 {
                     Object.DestroyImmediate(go);
                 }

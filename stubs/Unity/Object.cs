@@ -62,6 +62,13 @@ namespace UnityEngine
 
         internal virtual void Kill() { m_dead = true; }
 
+        // Host side, as Unity's: the object's root outlives Engine.Reset.
+        public static void DontDestroyOnLoad(Object target)
+        {
+            GameObject go = target as GameObject ?? ((Component)target).gameObject;
+            Engine.s_kept.Add(go.transform.root.gameObject);
+        }
+
         internal static void FlushDestroys()
         {
             while (s_doomed.Count > 0)
