@@ -3,28 +3,12 @@ using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Text.RegularExpressions;
-using UnityEngine;
 using Xunit;
 
 namespace ScissorLift.Tests
 {
     public class StartTests
     {
-        [Fact]
-        public void DeckRisesWithTheRiderOnceFuelled()
-        {
-            World.Load();
-            Lift lift = World.Place(new Vector3(0f, 0f, 3f));
-            World.Fuel(lift, 2, 1);
-            Assert.Equal("Added Coal", World.LastMessage());
-            World.StandOn(lift);
-            World.Press(lift, LiftLook.DeckName);
-            Engine.Run(5f);
-            Assert.Equal(4f, World.Deck(lift), 2);
-            Assert.Equal(4f, World.Player.transform.position.y, 1);
-            Assert.Empty(Engine.Errors);
-        }
-
         // The start as a user runs it: the built example, in its own process.
         [Fact]
         public void TheExampleShowsTheLiftAddedAndItsDeckRising()
@@ -47,12 +31,14 @@ namespace ScissorLift.Tests
             Assert.Contains("AzuCraftyBoxes isn't installed", output);
             Assert.Contains("Deck at 0.60 m; pressing E", output);
             float last = 0.6f;
-            MatchCollection heights = Regex.Matches(output, @"After \d s the deck is at (\d+\.\d\d) m");
+            // The player on the deck rises with it.
+            MatchCollection heights = Regex.Matches(output, @"After \d s the deck is at (\d+\.\d\d) m, the player at (\d+\.\d\d) m");
             Assert.Equal(5, heights.Count);
             foreach (Match m in heights)
             {
                 float h = float.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
                 Assert.True(h >= last && h <= 4f, "deck at " + h + " after " + last);
+                Assert.Equal(m.Groups[1].Value, m.Groups[2].Value);
                 last = h;
             }
             Assert.Equal(4f, last);

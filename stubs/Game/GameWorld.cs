@@ -86,13 +86,11 @@ public static class GameWorld
             item.AddComponent<BoxCollider>().size = new Vector3(0.3f, 0.3f, 0.3f);
             ItemDrop.ItemData data = item.AddComponent<ItemDrop>().m_itemData;
             data.m_shared.m_name = "$item_" + name.ToLowerInvariant();
-            data.m_shared.m_maxStackSize = 50;
-            data.m_dropPrefab = item;
         }
 
         MakePiece("wood_floor", "piece", 2f, 0.1f, 2f);
         MakePiece("wood_floor_1x1", "piece", 1f, 0.1f, 1f);
-        MakePiece("piece_chest_wood", "piece", 1f, 0.8f, 0.6f).AddComponent<Container>().m_name = "$piece_chestwood";
+        MakePiece("piece_chest_wood", "piece", 1f, 0.8f, 0.6f).AddComponent<Container>();
         MakePiece("fire_pit", "piece", 1.2f, 0.4f, 1.2f).AddComponent<Fireplace>();
         foreach (string name in new[] { "smelter", "charcoal_kiln", "blastfurnace" })
         {

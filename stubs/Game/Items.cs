@@ -10,8 +10,6 @@ public class Inventory
 {
     private readonly List<ItemDrop.ItemData> m_inventory = new List<ItemDrop.ItemData>();
 
-    public List<ItemDrop.ItemData> GetAllItems() { return m_inventory; }
-
     public int CountItems(string name, int quality = -1, bool matchWorldLevel = true)
     {
         int n = 0;
@@ -67,7 +65,6 @@ public class Inventory
         GameObject prefab = ObjectDB.instance.GetItemPrefab(prefabName);
         ItemDrop.ItemData item = prefab.GetComponent<ItemDrop>().m_itemData.Clone();
         item.m_stack = amount;
-        item.m_dropPrefab = prefab;
         m_inventory.Add(item);
         return item;
     }
@@ -82,7 +79,6 @@ public class ItemDrop : MonoBehaviour
     {
         public SharedData m_shared = new SharedData();
         public int m_stack = 1;
-        public GameObject m_dropPrefab;
 
         public ItemData Clone() { return (ItemData)MemberwiseClone(); }
 
@@ -90,9 +86,6 @@ public class ItemDrop : MonoBehaviour
         public class SharedData
         {
             public string m_name = "";
-            public string m_description = "";
-            public Sprite[] m_icons = new Sprite[0];
-            public int m_maxStackSize = 1;
         }
     }
 }
@@ -100,7 +93,6 @@ public class ItemDrop : MonoBehaviour
 public class Recipe
 {
     public ItemDrop m_item;
-    public int m_amount = 1;
     public string m_craftingStationName = "";
     public Piece.Requirement[] m_resources = new Piece.Requirement[0];
 }
@@ -108,8 +100,6 @@ public class Recipe
 public class Piece : MonoBehaviour
 {
     public string m_name = "";
-    public string m_description = "";
-    public Sprite m_icon;
     public Requirement[] m_resources = new Requirement[0];
     public bool m_groundPiece;
     public bool m_groundOnly;
@@ -143,7 +133,6 @@ public class Piece : MonoBehaviour
 
 public class Container : MonoBehaviour
 {
-    public string m_name = "Container";
     private Inventory m_inventory;
 
     private void Awake()
@@ -168,28 +157,13 @@ public class WearNTear : MonoBehaviour
     public bool m_supports = true;
     public bool m_staticPosition = true;
     public float m_health = 100f;
+    // The cached colliders: the plugin clears them by name (no support is worked out here).
+#pragma warning disable CS0169
     private List<Collider> m_colliders;
-    private float m_support = -1f;
-
-    public float GetSupport()
-    {
-        // The support is worked out once from the piece's colliders and cached, as the game does.
-        if (m_colliders == null)
-        {
-            m_colliders = new List<Collider>(GetComponentsInChildren<Collider>(true));
-        }
-
-        if (m_support < 0f)
-        {
-            m_support = m_colliders.Count > 0 ? 100f : 0f;
-        }
-
-        return m_support;
-    }
+#pragma warning restore CS0169
 
     private void ClearCachedSupport()
     {
-        m_support = -1f;
     }
 }
 
@@ -229,11 +203,9 @@ public class ZSFX : MonoBehaviour
 {
     public AudioClip[] m_audioClips = new AudioClip[0];
     public float m_maxVol = 1f;
-    public float m_volumeModifier = 1f;
 
     public void SetVolumeModifier(float v)
     {
-        m_volumeModifier = v;
     }
 }
 
@@ -279,7 +251,6 @@ public class Heightmap : MonoBehaviour
     [Flags]
     public enum Biome
     {
-        None = 0,
-        Meadows = 1
+        None = 0
     }
 }

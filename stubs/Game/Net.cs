@@ -6,21 +6,12 @@ using UnityEngine;
 
 public struct ZDOID
 {
-    public static readonly ZDOID None = new ZDOID(0L, 0U);
-    public long UserID;
-    public uint ID;
-
-    public ZDOID(long userID, uint id)
-    {
-        UserID = userID;
-        ID = id;
-    }
+    public static readonly ZDOID None = new ZDOID();
 }
 
 // A networked object's state: values per key hash (each type kept apart, as the game does), pose and owner.
 public class ZDO
 {
-    public ZDOID m_uid;
     private readonly Dictionary<(Type, int), object> m_values = new Dictionary<(Type, int), object>();
     private Vector3 m_position;
     private Quaternion m_rotation = Quaternion.identity;
@@ -74,7 +65,6 @@ public class ZDO
 // The view of a networked object: makes its ZDO when it awakes in a world (a prefab never does) and routes RPCs.
 public class ZNetView : MonoBehaviour
 {
-    private static uint s_lastId;
     private ZDO m_zdo;
     private Dictionary<string, Action<long, object[]>> m_functions;
 
@@ -86,7 +76,7 @@ public class ZNetView : MonoBehaviour
             return;
         }
 
-        m_zdo = new ZDO { m_uid = new ZDOID(ZNet.GetUID(), ++s_lastId) };
+        m_zdo = new ZDO();
         m_zdo.SetPosition(transform.position);
         m_zdo.SetRotation(transform.rotation);
         m_zdo.SetOwner(ZNet.GetUID());

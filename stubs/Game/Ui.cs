@@ -209,8 +209,7 @@ public class InventoryGui
 
 public enum LiquidType
 {
-    Water,
-    Tar
+    Water
 }
 
 public class Floating : MonoBehaviour

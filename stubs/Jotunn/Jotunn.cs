@@ -49,10 +49,7 @@ namespace Jotunn.Utils
 
     public enum VersionStrictness
     {
-        None,
-        Major,
-        Minor,
-        Patch
+        Minor = 2
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -60,12 +57,7 @@ namespace Jotunn.Utils
     {
         public NetworkCompatibilityAttribute(CompatibilityLevel enforceMod, VersionStrictness enforceVersion)
         {
-            EnforceModOnClients = enforceMod;
-            EnforceSameVersion = enforceVersion;
         }
-
-        public CompatibilityLevel EnforceModOnClients { get; }
-        public VersionStrictness EnforceSameVersion { get; }
     }
 
     public class ConfigurationSynchronizationEventArgs : EventArgs
@@ -154,8 +146,6 @@ namespace Jotunn.Entities
             CraftingStation = pieceConfig.CraftingStation;
             m_requirements = pieceConfig.Requirements;
             Piece.m_name = pieceConfig.Name ?? Piece.m_name;
-            Piece.m_description = pieceConfig.Description ?? Piece.m_description;
-            Piece.m_icon = pieceConfig.Icon ?? Piece.m_icon;
         }
 
         public GameObject PiecePrefab { get; }
@@ -180,12 +170,9 @@ namespace Jotunn.Entities
             ItemDrop = ItemPrefab.GetComponent<ItemDrop>();
             ItemDrop.ItemData.SharedData shared = ItemDrop.m_itemData.m_shared;
             shared.m_name = itemConfig.Name ?? shared.m_name;
-            shared.m_description = itemConfig.Description ?? shared.m_description;
-            shared.m_icons = itemConfig.Icons ?? shared.m_icons;
             m_requirements = itemConfig.Requirements;
             Recipe = new Recipe();
             Recipe.m_item = ItemDrop;
-            Recipe.m_amount = itemConfig.Amount;
             Recipe.m_craftingStationName = itemConfig.CraftingStation;
         }
 

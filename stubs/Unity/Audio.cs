@@ -1,6 +1,5 @@
 // Stand-in for UnityEngine's audio (AudioSource, AudioClip, AnimationCurve, AudioRolloffMode,
-// AudioSourceCurveType) and UnityEngine.Audio.AudioMixerGroup: nothing sounds; what is set and played is kept.
-using System;
+// AudioSourceCurveType) and UnityEngine.Audio.AudioMixerGroup: nothing sounds; what is set on a source and played is kept.
 using System.Collections.Generic;
 using UnityEngine.Audio;
 
@@ -15,17 +14,13 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode
     {
-        Logarithmic,
-        Linear,
+        Linear = 1,
         Custom
     }
 
     public enum AudioSourceCurveType
     {
-        CustomRolloff,
-        SpatialBlend,
-        ReverbZoneMix,
-        Spread
+        CustomRolloff
     }
 
     public class AnimationCurve
@@ -34,33 +29,13 @@ namespace UnityEngine
 
     public class AudioClip : Object
     {
-        private float[] m_data;
-        private int m_samples;
-        private int m_channels;
-        private int m_frequency;
-
-        public int samples { get { return m_samples; } }
-        public int channels { get { return m_channels; } }
-        public int frequency { get { return m_frequency; } }
-
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {
-            return new AudioClip
-            {
-                name = name, m_samples = lengthSamples, m_channels = channels, m_frequency = frequency,
-                m_data = new float[lengthSamples * channels]
-            };
+            return new AudioClip { name = name };
         }
 
         public bool SetData(float[] data, int offsetSamples)
         {
-            Array.Copy(data, 0, m_data, offsetSamples * m_channels, Math.Min(data.Length, m_data.Length - offsetSamples * m_channels));
-            return true;
-        }
-
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            Array.Copy(m_data, offsetSamples * m_channels, data, 0, Math.Min(data.Length, m_data.Length - offsetSamples * m_channels));
             return true;
         }
     }

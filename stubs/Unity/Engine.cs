@@ -208,9 +208,6 @@ namespace UnityEngine
         RightMeta, LeftMeta, LeftWindows, RightWindows, AltGr,
         RightCommand = 309, RightApple = 309, LeftCommand = 310, LeftApple = 310,
         Help = 315, Print, SysReq, Break, Menu,
-        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6,
-        JoystickButton0, JoystickButton1, JoystickButton2, JoystickButton3, JoystickButton4, JoystickButton5, JoystickButton6,
-        JoystickButton7, JoystickButton8, JoystickButton9, JoystickButton10, JoystickButton11, JoystickButton12, JoystickButton13,
-        JoystickButton14, JoystickButton15, JoystickButton16, JoystickButton17, JoystickButton18, JoystickButton19
+        Mouse0 = 323, Mouse1, Mouse2, Mouse3, Mouse4, Mouse5, Mouse6
     }
 }

@@ -41,8 +41,6 @@ namespace UnityEngine
 
         public static bool operator !=(Object a, Object b) { return !(a == b); }
 
-        public static implicit operator bool(Object o) { return o != null; }
-
         // Unity defers Destroy to the end of the frame (Engine.Step); DestroyImmediate acts at once.
         public static void Destroy(Object obj)
         {
@@ -77,16 +75,6 @@ namespace UnityEngine
                 s_doomed.RemoveAt(0);
                 DestroyImmediate(o);
             }
-        }
-
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            return Clone(original, null, false, null, default(Quaternion));
-        }
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object
-        {
-            return Clone(original, parent, false, null, default(Quaternion));
         }
 
         public static T Instantiate<T>(T original, Transform parent, bool instantiateInWorldSpace) where T : Object
@@ -267,7 +255,6 @@ namespace UnityEngine
         }
 
         public Transform transform { get { return m_transform; } }
-        public GameObject gameObject { get { return this; } }
         public bool activeSelf { get { return m_active; } }
 
         public bool activeInHierarchy
@@ -475,7 +462,6 @@ namespace UnityEngine
     {
         private bool m_enabled = true;
 
-        public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
         public bool isActiveAndEnabled { get { return m_enabled && !m_dead && m_gameObject.activeInHierarchy; } }
     }
 

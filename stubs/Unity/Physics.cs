@@ -9,15 +9,13 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public enum RigidbodyInterpolation
     {
         None,
-        Interpolate,
-        Extrapolate
+        Interpolate
     }
 
     public struct RaycastHit
@@ -42,8 +40,6 @@ namespace UnityEngine
         };
 
         public static int NameToLayer(string layerName) { return Array.IndexOf(s_names, layerName); }
-
-        public static string LayerToName(int layer) { return layer >= 0 && layer < 32 ? s_names[layer] ?? "" : ""; }
 
         public static int GetMask(params string[] layerNames)
         {
@@ -267,11 +263,6 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = -5;
         public const int AllLayers = -1;
         private static readonly bool[,] s_ignore = new bool[32, 32];
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore = true)
-        {
-            s_ignore[layer1, layer2] = s_ignore[layer2, layer1] = ignore;
-        }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) { return s_ignore[layer1, layer2]; }
 

@@ -1,6 +1,6 @@
 // Stand-in for UnityEngine's rendering data (Mesh, MeshFilter, Renderer, MeshRenderer, Material, Shader,
 // Texture, Texture2D, Sprite, ImageConversion, LODGroup, UnityEngine.Rendering enums): plain holders of
-// what is set; nothing is drawn. Mesh and renderer bounds are computed; LoadImage reads a PNG's size only.
+// what is read back; nothing is drawn. Mesh and renderer bounds are computed; LoadImage reads a PNG's size only.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
@@ -9,16 +9,12 @@ namespace UnityEngine.Rendering
 {
     public enum IndexFormat
     {
-        UInt16,
-        UInt32
+        UInt32 = 1
     }
 
     public enum ShadowCastingMode
     {
-        Off,
-        On,
-        TwoSided,
-        ShadowsOnly
+        On = 1
     }
 }
 
@@ -26,33 +22,22 @@ namespace UnityEngine
 {
     public enum FilterMode
     {
-        Point,
-        Bilinear,
-        Trilinear
+        Bilinear = 1
     }
 
     public enum TextureFormat
     {
-        Alpha8 = 1,
-        RGB24 = 3,
-        RGBA32 = 4,
-        ARGB32 = 5
+        RGBA32 = 4
     }
 
     public enum TextureWrapMode
     {
-        Repeat,
-        Clamp,
-        Mirror,
-        MirrorOnce
+        Repeat
     }
 
     public sealed class Mesh : Object
     {
         private List<Vector3> m_vertices = new List<Vector3>();
-        private List<Vector3> m_normals = new List<Vector3>();
-        private List<Vector2> m_uvs = new List<Vector2>();
-        private List<int> m_triangles = new List<int>();
         private Bounds m_bounds;
 
         public IndexFormat indexFormat { get; set; }
@@ -62,16 +47,13 @@ namespace UnityEngine
         public void Clear()
         {
             m_vertices = new List<Vector3>();
-            m_normals = new List<Vector3>();
-            m_uvs = new List<Vector2>();
-            m_triangles = new List<int>();
         }
 
         public void MarkDynamic() { }
         public void SetVertices(List<Vector3> inVertices) { m_vertices = new List<Vector3>(inVertices); }
-        public void SetNormals(List<Vector3> inNormals) { m_normals = new List<Vector3>(inNormals); }
-        public void SetUVs(int channel, List<Vector2> uvs) { m_uvs = new List<Vector2>(uvs); }
-        public void SetTriangles(List<int> triangles, int submesh) { m_triangles = new List<int>(triangles); }
+        public void SetNormals(List<Vector3> inNormals) { }
+        public void SetUVs(int channel, List<Vector2> uvs) { }
+        public void SetTriangles(List<int> triangles, int submesh) { }
 
         public void RecalculateBounds()
         {
@@ -149,7 +131,6 @@ namespace UnityEngine
     public class Material : Object
     {
         private readonly Dictionary<string, object> m_props = new Dictionary<string, object>();
-        private readonly HashSet<string> m_keywords = new HashSet<string>();
 
         public Material(Shader shader)
         {
@@ -161,7 +142,6 @@ namespace UnityEngine
             name = source.name;
             shader = source.shader;
             m_props = new Dictionary<string, object>(source.m_props);
-            m_keywords = new HashSet<string>(source.m_keywords);
             mainTextureOffset = source.mainTextureOffset;
             mainTextureScale = source.mainTextureScale;
         }
@@ -181,9 +161,7 @@ namespace UnityEngine
         public Color GetColor(string name) { object v; return m_props.TryGetValue(name, out v) ? (Color)v : Color.white; }
         public void SetTexture(string name, Texture value) { m_props[name] = value; }
         public Texture GetTexture(string name) { object v; return m_props.TryGetValue(name, out v) ? v as Texture : null; }
-        public void EnableKeyword(string keyword) { m_keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) { m_keywords.Remove(keyword); }
-        public bool IsKeywordEnabled(string keyword) { return m_keywords.Contains(keyword); }
+        public void DisableKeyword(string keyword) { }
     }
 
     public class Texture : Object
@@ -199,13 +177,10 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        internal Color32[] m_pixels;
-
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain)
         {
             m_width = width;
             m_height = height;
-            m_pixels = new Color32[width * height];
         }
 
         public void SetPixels32(Color32[] colors)
@@ -214,23 +189,16 @@ namespace UnityEngine
             {
                 throw new ArgumentException("Array size must be at least width*height");
             }
-            m_pixels = (Color32[])colors.Clone();
         }
-
-        public Color32[] GetPixels32() { return (Color32[])m_pixels.Clone(); }
 
         public void Apply(bool updateMipmaps) { }
     }
 
     public class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public Vector2 pivot { get; private set; }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot)
         {
-            return new Sprite { texture = texture, rect = rect, pivot = pivot };
+            return new Sprite();
         }
     }
 
@@ -254,7 +222,6 @@ namespace UnityEngine
             }
             tex.m_width = (data[16] << 24) | (data[17] << 16) | (data[18] << 8) | data[19];
             tex.m_height = (data[20] << 24) | (data[21] << 16) | (data[22] << 8) | data[23];
-            tex.m_pixels = new Color32[tex.m_width * tex.m_height];
             return true;
         }
     }
