@@ -10,24 +10,9 @@ namespace ScissorLift.Tests
     {
         private const string Coal = "$item_coal";
 
-        private static Lift Fuelled(int coal)
-        {
-            World.Load();
-            Lift lift = World.Place(new Vector3(0f, 0f, 3f));
-            World.Fuel(lift, coal, coal);
-            return lift;
-        }
-
         private static int Carried()
         {
             return World.Player.GetInventory().CountItems(Coal);
-        }
-
-        // What the player reads looking at a part.
-        private static string Hover(Lift lift, string part)
-        {
-            GameWorld.LookAt(World.Part(lift, part).GetComponent<Collider>().bounds.center);
-            return lift.GetHoverText();
         }
 
         private static Container Chest(Vector3 at, int coal)
@@ -56,7 +41,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void EGoesUpOverTimeEStopsItAndShiftEBringsTheRiderDown()
         {
-            Lift lift = Fuelled(2);
+            Lift lift = World.Fuelled(2);
             World.StandOn(lift);
             World.Press(lift, LiftLook.DeckName);
             Engine.Run(1f);
@@ -94,7 +79,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void SomethingAboveTheDeckStopsItShort()
         {
-            Lift lift = Fuelled(2);
+            Lift lift = World.Fuelled(2);
             GameObject beam = new GameObject("beam");
             beam.layer = LayerMask.NameToLayer("piece");
             beam.transform.position = new Vector3(0f, 3f, 3f);
@@ -109,7 +94,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void ShiftEOnThePumpAsksTheTopHeightAndTheDeckGoesThere()
         {
-            Lift lift = Fuelled(2);
+            Lift lift = World.Fuelled(2);
             World.Press(lift, LiftLook.PumpName, alt: true);
             Assert.Equal("Top height in metres (1 to 8)", TextInput.instance.m_topic);
             TextInput.instance.SetText("6");
@@ -132,7 +117,7 @@ namespace ScissorLift.Tests
             World.Press(lift, LiftLook.PumpName);
             TextInput.instance.SetText("30");
             Assert.Equal("This lift now goes up to 8.0 m (the highest allowed)", World.LastMessage());
-            Assert.Contains("Top height 8.0 m", Hover(lift, LiftLook.PumpName));
+            Assert.Contains("Top height 8.0 m", World.Hover(lift, LiftLook.PumpName));
         }
 
         [Fact]
@@ -151,7 +136,7 @@ namespace ScissorLift.Tests
             }
 
             Assert.Equal(4, Carried());
-            Assert.StartsWith("Lift pump (Coal 6/20)", Hover(lift, LiftLook.PumpName));
+            Assert.StartsWith("Lift pump (Coal 6/20)", World.Hover(lift, LiftLook.PumpName));
         }
 
         [Fact]
@@ -175,7 +160,7 @@ namespace ScissorLift.Tests
             Assert.True(lift.UseItem(World.Player, coal));
             Assert.Equal("Added Coal", World.LastMessage());
             Assert.Equal(2, Carried());
-            Assert.StartsWith("Lift pump (Coal 1/20)", Hover(lift, LiftLook.PumpName));
+            Assert.StartsWith("Lift pump (Coal 1/20)", World.Hover(lift, LiftLook.PumpName));
         }
 
         [Fact]
@@ -191,12 +176,12 @@ namespace ScissorLift.Tests
         [Fact]
         public void GoingUpBurnsFuelByTheMetre()
         {
-            Lift lift = Fuelled(1);
-            Assert.Contains("fuel for about 5.0 m", Hover(lift, LiftLook.PumpName));
+            Lift lift = World.Fuelled(1);
+            Assert.Contains("fuel for about 5.0 m", World.Hover(lift, LiftLook.PumpName));
             World.Press(lift, LiftLook.DeckName);
             Engine.Run(5f);
             // 3.4 m climbed of the 5 m one Coal gives.
-            Assert.Contains("fuel for about 1.6 m", Hover(lift, LiftLook.PumpName));
+            Assert.Contains("fuel for about 1.6 m", World.Hover(lift, LiftLook.PumpName));
         }
 
         [Fact]
@@ -243,17 +228,17 @@ namespace ScissorLift.Tests
             int warned = World.Player.Messages.IndexOf("The lift is leaning dangerously!");
             Assert.InRange(warned, 0, World.Player.Messages.IndexOf("A scissor lift falls over!") - 1);
             Assert.Contains("FALLS OVER to its left: its deck went up too high for the slope", World.Log);
-            Assert.Contains("Fallen over", Hover(lift, LiftLook.DeckName));
+            Assert.Contains("Fallen over", World.Hover(lift, LiftLook.DeckName));
             World.Press(lift, LiftLook.DeckName);
             Engine.Run(3f);
-            Assert.Contains("Deck at 0.6 m", Hover(lift, LiftLook.DeckName));
+            Assert.Contains("Deck at 0.6 m", World.Hover(lift, LiftLook.DeckName));
             Assert.True(Quaternion.Angle(slope, lift.transform.rotation) < 0.5f);
         }
 
         [Fact]
         public void RampsLeadOntoTheFoldedDeckAndAreOffWhileItIsUp()
         {
-            Lift lift = Fuelled(1);
+            Lift lift = World.Fuelled(1);
             foreach (Vector3 side in new[] { Vector3.forward, Vector3.left, Vector3.right })
             {
                 // A 26 degree slope from the ground to the 0.6 m deck passes 0.3 m up here.
@@ -269,7 +254,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void CreakPlaysWhileTheDeckMovesClanksMarkStartAndStopAndFuelSounds()
         {
-            Lift lift = Fuelled(1);
+            Lift lift = World.Fuelled(1);
             int start = LiftLook.StartEffect.Played.Count;
             int stop = LiftLook.StopEffect.Played.Count;
             int fuel = LiftLook.FuelEffect.Played.Count;
@@ -290,7 +275,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void DrivingBeepsSteadilyOnlyWithSteadyBeepsOn()
         {
-            Lift lift = Fuelled(2);
+            Lift lift = World.Fuelled(2);
             World.StandOn(lift);
             World.Press(lift, LiftLook.DriveName);
             Keys.Hold(KeyCode.W);

@@ -26,9 +26,7 @@ namespace ScissorLift.Tests
         // A fuelled lift at (0, 0, 3) facing +z, the player on its deck holding its stick.
         private static Lift Drive(string cfg = null, int coal = 5)
         {
-            World.Load(cfg);
-            Lift lift = World.Place(new Vector3(0f, 0f, 3f));
-            World.Fuel(lift, coal, coal);
+            Lift lift = World.Fuelled(coal, cfg);
             World.StandOn(lift);
             World.Press(lift, LiftLook.DriveName);
             return lift;
@@ -212,9 +210,7 @@ namespace ScissorLift.Tests
         [Fact]
         public void ADeckKeyHeldWhileTakingTheStickMovesNothingUntilReleased()
         {
-            World.Load();
-            Lift lift = World.Place(new Vector3(0f, 0f, 3f));
-            World.Fuel(lift, 5, 5);
+            Lift lift = World.Fuelled(5);
             World.StandOn(lift);
             float bottom = World.Deck(lift);
             Keys.Hold(KeyCode.E);

@@ -125,15 +125,15 @@ namespace ScissorLift.Tests
             World.Load();
             Lift lift = World.Place(new Vector3(0f, 0f, 3f));
             Assert.Equal("Scissor lift\nDeck at 0.6 m, top 4.0 m\nCoal: 0 of 20, empty\n[<color=yellow><b>E</b></color>] Go up",
-                Hover(lift, LiftLook.DeckName));
-            string pump = Hover(lift, LiftLook.PumpName);
+                World.Hover(lift, LiftLook.DeckName));
+            string pump = World.Hover(lift, LiftLook.PumpName);
             Assert.StartsWith("Lift pump (Coal 0/20)\nTop height 4.0 m, no fuel\n[<color=yellow><b>E</b></color>] Add Coal\n", pump);
             Assert.EndsWith("\n[<color=yellow><b>1-8</b></color>] Use item\n[<color=yellow><b>LeftShift + E</b></color>] Set the top height", pump);
             Assert.Equal("Drive stick\nCoal: 0 of 20, empty\n[<color=yellow><b>E</b></color>] Drive (forward, back and steer with the move keys, LeftShift faster, E deck up, Q deck down; jump to let go)",
-                Hover(lift, LiftLook.DriveName));
+                World.Hover(lift, LiftLook.DriveName));
             ScissorLiftPlugin.StationFill.Value = false;
             Assert.Equal("Lift pump\nCoal: 0 of 20, empty\nTop height 4.0 m\n[<color=yellow><b>E</b></color>] Put in Coal (you carry none, none in chests nearby)\n[<color=yellow><b>LeftShift + E</b></color>] Set the top height",
-                Hover(lift, LiftLook.PumpName));
+                World.Hover(lift, LiftLook.PumpName));
 
             // A lift standing on ground 15 degrees steep falls over as its deck goes up.
             Lift fallen = GameWorld.Place(ScissorLiftPlugin.PiecePrefabName, new Vector3(0f, 0f, -8f), Quaternion.Euler(15f, 0f, 0f)).GetComponent<Lift>();
@@ -141,7 +141,7 @@ namespace ScissorLift.Tests
             World.Fuel(fallen, 2, 1);
             World.Press(fallen, LiftLook.DeckName);
             Engine.Run(8f);
-            Assert.Equal("Scissor lift\nFallen over\n[<color=yellow><b>E</b></color>] Stand it up", Hover(fallen, LiftLook.DeckName));
+            Assert.Equal("Scissor lift\nFallen over\n[<color=yellow><b>E</b></color>] Stand it up", World.Hover(fallen, LiftLook.DeckName));
         }
 
         [Fact]
@@ -179,12 +179,6 @@ namespace ScissorLift.Tests
             Assert.Equal(deck.position.y - 0.09f, arms.GetComponent<Renderer>().bounds.max.y, 0.01f);
             Assert.Equal(0f, Quaternion.Angle(World.Part(lift, LiftLook.LeverName).localRotation, Quaternion.identity), 0.5f);
             Assert.DoesNotContain("ARMS DON'T MEET THE DECK", World.Log);
-        }
-
-        private static string Hover(Lift lift, string part)
-        {
-            GameWorld.LookAt(World.Part(lift, part).GetComponent<Collider>().bounds.center);
-            return lift.GetHoverText();
         }
 
         private static string Cost(Piece.Requirement[] resources)

@@ -66,7 +66,23 @@ namespace ScissorLift.Tests
             return Part(lift, LiftLook.DeckName).localPosition.y;
         }
 
-        // The player looks at a part (the centre of its collider) and presses E on the lift.
+        // A new world with the plugin loaded and a lift at (0, 0, 3) facing +z, `coal` Coal in its pump.
+        internal static Lift Fuelled(int coal, string cfg = null)
+        {
+            Load(cfg);
+            Lift lift = Place(new Vector3(0f, 0f, 3f));
+            Fuel(lift, coal, coal);
+            return lift;
+        }
+
+        // What the player reads looking at a part (the centre of its collider).
+        internal static string Hover(Lift lift, string part)
+        {
+            GameWorld.LookAt(Part(lift, part).GetComponent<Collider>().bounds.center);
+            return lift.GetHoverText();
+        }
+
+        // The player looks at a part and presses E on the lift.
         internal static bool Press(Lift lift, string part, bool alt = false, bool hold = false)
         {
             GameWorld.LookAt(Part(lift, part).GetComponent<Collider>().bounds.center);
