@@ -1,5 +1,5 @@
 // Stand-in for the game's input, text and HUD classes: ZInput (buttons read from UnityEngine.Keys),
-// Localization (English table), KeyHints (hint tree, UpdateHints each frame), TextInput, Chat, Menu,
+// Localization (English words; $KEY_ tokens read as the bound keys), KeyHints (hint tree, UpdateHints each frame), TextInput, Chat, Menu,
 // InventoryGui, Game, GameCamera; and the static world queries Floating, LiquidType, PrivateArea.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
