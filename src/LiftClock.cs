@@ -7,6 +7,8 @@ namespace ScissorLift
   {
     private static double s_offset;
     private static bool s_has;
+    // The server the offset was taken from: another world or server starts it afresh.
+    private static ZNet s_net;
 
     // Once per fixed step: smooths the offset to the game's server clock.
     internal static void Tick()
@@ -20,8 +22,9 @@ namespace ScissorLift
         return;
       // The first sample is taken whole; after that each step moves 0.02 of the way toward the new
       // difference.
-      s_offset = LiftDesign.SmoothOffset(s_offset, ZNet.instance.GetTimeSeconds() - local, !s_has, 0.02);
+      s_offset = LiftDesign.SmoothOffset(s_offset, ZNet.instance.GetTimeSeconds() - local, !s_has || s_net != ZNet.instance, 0.02);
       s_has = true;
+      s_net = ZNet.instance;
     }
 
     // The fixed step's clock.
@@ -33,10 +36,11 @@ namespace ScissorLift
     private static double Offset(double local)
     {
       // Gives a usable offset before the first fixed step by taking the raw difference once.
-      if (!s_has && ZNet.instance != null)
+      if ((!s_has || s_net != ZNet.instance) && ZNet.instance != null)
       {
         s_offset = ZNet.instance.GetTimeSeconds() - local;
         s_has = true;
+        s_net = ZNet.instance;
       }
       return s_offset;
     }

@@ -60,6 +60,22 @@ namespace ScissorLift.Tests
         }
 
         [Fact]
+        public void InAWorldWhoseServerClockDiffersFromTheLastTheDeckRisesAtItsPace()
+        {
+            Lift first = World.Fuelled(2);
+            World.Press(first, LiftLook.DeckName);
+            Engine.Run(1f);
+            float risen = World.Deck(first);
+            World.Load();
+            ZNet.instance.m_worldTime = 0.9;
+            Lift lift = World.Place(new Vector3(0f, 0f, 3f));
+            World.Fuel(lift, 2, 2);
+            World.Press(lift, LiftLook.DeckName);
+            Engine.Run(1f);
+            Assert.Equal(risen, World.Deck(lift), 2);
+        }
+
+        [Fact]
         public void DeckRefusesToGoUpWithoutFuelAndSaysWhenAtItsTop()
         {
             World.Load();

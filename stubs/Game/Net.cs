@@ -148,7 +148,9 @@ public class ZNet : MonoBehaviour
     // This game's peer id.
     public static long GetUID() { return 1L; }
     public bool IsDedicated() { return false; }
-    public double GetTimeSeconds() { return Time.timeAsDouble; }
+    // The server's clock: the world's own time, which was m_worldTime when this game joined it.
+    public double m_worldTime;
+    public double GetTimeSeconds() { return m_worldTime + Time.timeAsDouble; }
 }
 
 public class ZNetScene : MonoBehaviour
