@@ -11,7 +11,7 @@ namespace ScissorLift
     // ---------------------------------------------------------------------------
     internal static class LiftDesign
     {
-        // ---- A. Deck motion and heights ----
+        // ---- Deck motion and heights ----
 
         // Bottom pin height, arm length (pin to pin), and one stage's rise folded and fully open.
         // The deck top sits 0.125 above the top pins, so a lift of n stages spans
@@ -223,7 +223,7 @@ namespace ScissorLift
                 && local.y >= height - 0.15f - slack && local.y <= height + 0.5f + slack;
         }
 
-        // ---- B. Fuel, keys, sound and texts ----
+        // ---- Fuel, keys, sound and texts ----
 
         internal static string Format(float metres)
         {
@@ -440,7 +440,7 @@ namespace ScissorLift
         internal const float Wheelbase = 1.8f, TrackHalf = 0.94f, WeightBase = 0.08f;
         private const float RampDeg = 26f, DriveBottom = 0.40f;
 
-        // C. Tipping and falling
+        // Tipping and falling
 
         internal static float TopHeavy = 1f;
 
@@ -634,7 +634,7 @@ namespace ScissorLift
             return t * t * (3f - 2f * t);
         }
 
-        // D. Driving
+        // Driving and shapes
 
         internal static float MaxSteer = 50f;
 

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace ScissorLift.Tests
 {
-    public class LiftDesignPart1Tests
+    public class LiftDesignMotionAndFuelTests
     {
         private static double H(LiftDesign.Plan p, double t) { LiftDesign.Evaluate(p, t, out double h, out _); return h; }
 

@@ -7,7 +7,7 @@ using Xunit;
 namespace ScissorLift.Tests
 {
     // The look: arms against the deck, parts inside LiftLook.Build's colliders, textures, icons.
-    public class LiftDesignPart3Tests
+    public class LiftDesignLookTests
     {
         static bool Within(Vector3 p, Vector3 min, Vector3 max) => p.x >= min.x - 1e-4f && p.y >= min.y - 1e-4f
             && p.z >= min.z - 1e-4f && p.x <= max.x + 1e-4f && p.y <= max.y + 1e-4f && p.z <= max.z + 1e-4f;

@@ -7,7 +7,7 @@ using static ScissorLift.LiftDesign;
 
 namespace ScissorLift.Tests
 {
-    public class LiftDesignPart2Tests
+    public class LiftDesignTippingAndDrivingTests
     {
         static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
 
@@ -54,7 +54,7 @@ namespace ScissorLift.Tests
             Assert.True(TipRatio(Vector3.up, h, out side) >= 1f);
         }
 
-        // The spec's worked example: folded deck at 0.6, falling to the right on level ground.
+        // A worked example: folded deck at 0.6, falling to the right on level ground.
         [Theory]
         [InlineData(0.38f, 86.19f, 1, 0f, 0f)]
         [InlineData(0.68f, 104.93f, 2, 0.032f, 0.193f)]
