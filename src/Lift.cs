@@ -124,7 +124,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
     private float m_spin;
     private Vector3 m_lastWheelPos;
     private double m_fallSeen = double.NaN;
-    private double m_stillFor = double.NaN;
+    private double m_restKey = double.NaN;
     private Fall m_fall;
     private bool m_fallShown;
     private bool m_fallMoving;
@@ -174,16 +174,16 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         }
 
         m_setUp = true;
-        m_deck = transform.Find("sylero_sl_deck");
-        m_lever = m_deck != null ? m_deck.Find("sylero_sl_lever") : null;
-        m_stick = m_deck != null ? m_deck.Find("sylero_sl_stick") : null;
-        Transform post = transform.Find("sylero_sl_groundpost");
-        m_groundLever = post != null ? post.Find("sylero_sl_groundlever") : null;
+        m_deck = transform.Find(LiftLook.DeckName);
+        m_lever = m_deck != null ? m_deck.Find(LiftLook.LeverName) : null;
+        m_stick = m_deck != null ? m_deck.Find(LiftLook.StickName) : null;
+        Transform post = transform.Find(LiftLook.GroundPostName);
+        m_groundLever = post != null ? post.Find(LiftLook.GroundLeverName) : null;
         m_body = m_deck != null ? m_deck.GetComponent<Rigidbody>() : null;
-        Transform arms = transform.Find("sylero_sl_arms");
+        Transform arms = transform.Find(LiftLook.ArmsName);
         m_armsFilter = arms != null ? arms.GetComponent<MeshFilter>() : null;
-        Transform bronzeRams = transform.Find("sylero_sl_rams_bronze");
-        Transform steelRams = transform.Find("sylero_sl_rams_steel");
+        Transform bronzeRams = transform.Find(LiftLook.RamsBronzeName);
+        Transform steelRams = transform.Find(LiftLook.RamsSteelName);
         m_ramsBronzeFilter = bronzeRams != null ? bronzeRams.GetComponent<MeshFilter>() : null;
         m_ramsSteelFilter = steelRams != null ? steelRams.GetComponent<MeshFilter>() : null;
 
@@ -195,9 +195,9 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             }
 
             string n = c.gameObject.name;
-            m_parts[c] = n == "sylero_sl_pump" ? Part.Pump
-                : n == "sylero_sl_drive" ? Part.Drive
-                : n == "sylero_sl_post" || n == "sylero_sl_groundpost" ? Part.Lever : Part.Lift;
+            m_parts[c] = n == LiftLook.PumpName ? Part.Pump
+                : n == LiftLook.DriveName ? Part.Drive
+                : n == LiftLook.PostName || n == LiftLook.GroundPostName ? Part.Lever : Part.Lift;
         }
 
         GameObject face = new GameObject("sylero_sl_face");
@@ -206,8 +206,8 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
         for (int w = 0; w < 4; w++)
         {
-            m_wheelTurn[w] = transform.Find("sylero_sl_wheel" + w);
-            m_wheelSpin[w] = m_wheelTurn[w] != null ? m_wheelTurn[w].Find("sylero_sl_spin") : null;
+            m_wheelTurn[w] = transform.Find(LiftLook.WheelName + w);
+            m_wheelSpin[w] = m_wheelTurn[w] != null ? m_wheelTurn[w].Find(LiftLook.SpinName) : null;
         }
 
         m_lastWheelPos = transform.position;
@@ -238,17 +238,17 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         m_nview.Register<int>(RpcHold, RPC_Hold);
 
         ReadState(true);
-        double nowNow;
-        double heightNow;
-        HeightAt(LiftClock.Now, out nowNow, out heightNow);
-        float current = (float)nowNow;
+        double nowHeight;
+        double nowVelocity;
+        HeightAt(LiftClock.Now, out nowHeight, out nowVelocity);
+        float current = (float)nowHeight;
         PlaceDeck(current, true);
         if (m_fall.State != 0)
         {
             ShowFall(LiftClock.Now);
         }
 
-        m_wasMoving = Math.Abs(heightNow) > 0.0001;
+        m_wasMoving = Math.Abs(nowVelocity) > 0.0001;
         m_ownerWasMoving = m_wasMoving;
         if (s_loadsLogged < 3 && current > Bottom + 0.3)
         {
@@ -622,7 +622,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
     private void StartFall(double now, float h, float v, int side, string why)
     {
         Vector3 dir = LiftDesign.TipSides[side];
-        Vector3 local = transform.InverseTransformDirection(Vector3.down);
+        Vector3 localDown = transform.InverseTransformDirection(Vector3.down);
         float bottom = Bottom;
         float falls;
         Vector2 pivot;
@@ -632,7 +632,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         // lift's frame as (sideways along the tip side, up), and returns the turn angle, pivot and
         // shift in that side's plane. They are then turned into world space, so every game replays
         // the same fall from stored values.
-        LiftDesign.Topple(LiftDesign.Outline(bottom), dir, LiftDesign.WeightHeight(bottom), new Vector2(Vector3.Dot(local, dir), local.y), out falls, out pivot, out shift, out edges);
+        LiftDesign.Topple(LiftDesign.Outline(bottom), dir, LiftDesign.WeightHeight(bottom), new Vector2(Vector3.Dot(localDown, dir), localDown.y), out falls, out pivot, out shift, out edges);
         Vector3 pivotWorld = transform.TransformPoint(dir * pivot.x + Vector3.up * pivot.y);
         Vector3 axis = transform.TransformDirection(Vector3.Cross(Vector3.up, dir)).normalized;
         Vector3 shiftWorld = transform.TransformDirection(dir * shift.x + Vector3.up * shift.y);
@@ -735,11 +735,9 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         {
             // On standing up, the pose from before the fall is stored again, and KeyFall goes back
             // to 0 in the same step.
-            Vector3 up = m_fall.Pos;
-            Quaternion rot = m_fall.Rot;
             Zdo.Set(KeyFall, 0);
-            Zdo.SetPosition(up);
-            Zdo.SetRotation(rot);
+            Zdo.SetPosition(m_fall.Pos);
+            Zdo.SetRotation(m_fall.Rot);
             ReadState();
             if (LogMore())
             {
@@ -767,7 +765,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             // while nothing has changed and the lift is at rest, so Update skips reposing a lying
             // lift each frame. It is set to NaN while anything is moving, and NaN never compares
             // equal.
-            if (m_fall.State != 0 && m_stillFor == m_fall.Start + m_fall.StandStart * 3 + m_fall.State
+            if (m_fall.State != 0 && m_restKey == m_fall.Start + m_fall.StandStart * 3 + m_fall.State
                 && !FallMoving(now) && !MovingAt(now))
             {
                 return;
@@ -793,7 +791,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         {
             m_fallShown = false;
             m_fallMoving = false;
-            m_stillFor = double.NaN;
+            m_restKey = double.NaN;
             m_wasMoving = m_ownerWasMoving = false;
             transform.SetPositionAndRotation(Zdo.GetPosition(), Zdo.GetRotation());
             SyncRamps();
@@ -850,7 +848,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         // Colliders are off only while the lift is turning, so it doesn't knock players or pieces
         // as it sweeps. They return when it lies still, so it can be looked at and stood up.
         SetColliders(!falling);
-        m_stillFor = falling || MovingAt(now) ? double.NaN : m_fall.Start + m_fall.StandStart * 3 + m_fall.State;
+        m_restKey = falling || MovingAt(now) ? double.NaN : m_fall.Start + m_fall.StandStart * 3 + m_fall.State;
         if (m_fallMoving && !falling)
         {
             ResetWear();
@@ -880,7 +878,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             LetGoOnPurpose(local);
         }
 
-        Vector3 local2 = Quaternion.Inverse(m_fall.Rot) * (local.transform.position - m_fall.Pos);
+        Vector3 localPos = Quaternion.Inverse(m_fall.Rot) * (local.transform.position - m_fall.Pos);
         double height;
         double velocity;
         HeightAt(m_fall.Start, out height, out velocity);
@@ -888,7 +886,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         // The local player counts as riding if they stood on the deck at the height it had when
         // the fall began, measured in the pre-fall frame with 0.3 m of slack. Only riders are
         // thrown clear, away from the pivot side and upwards.
-        if (!LiftDesign.StandsOn(local2, (float)height, 0.3f))
+        if (!LiftDesign.StandsOn(localPos, (float)height, 0.3f))
         {
             if (near < 15f)
             {
@@ -1423,10 +1421,10 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
             Vector3 v = body.linearVelocity;
             float wanted;
-            float local = transform.InverseTransformPoint(body.position).y - height;
+            float above = transform.InverseTransformPoint(body.position).y - height;
             // Only the vertical speed of a local rider is changed, and only when RideSpeed says
             // they are close enough above the boards to follow the deck.
-            if (LiftDesign.RideSpeed(v.y, deckV, local, out wanted))
+            if (LiftDesign.RideSpeed(v.y, deckV, above, out wanted))
             {
                 v.y = wanted;
                 body.linearVelocity = v;
@@ -1614,12 +1612,12 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
                 m_groundLever.localRotation = Quaternion.Euler(-m_leverAngle, 0f, 0f);
             }
 
-            float top = Math.Max(0.05f, ScissorLiftPlugin.DriveSpeed);
+            float topSpeed = Math.Max(0.05f, ScissorLiftPlugin.DriveSpeed);
             float fore = Fallen ? 0f : Vector3.Dot(m_rootVel, transform.forward);
             float steerNow = Wheels();
-            Quaternion wanted2 = Quaternion.Euler(22f * Mathf.Clamp(fore / top, -1f, 1f), 0f,
+            Quaternion wantedTilt = Quaternion.Euler(22f * Mathf.Clamp(fore / topSpeed, -1f, 1f), 0f,
                 -22f * Mathf.Clamp(steerNow / LiftDesign.MaxSteer, -1f, 1f));
-            m_stickTilt = Quaternion.RotateTowards(m_stickTilt, wanted2, 90f * Time.deltaTime);
+            m_stickTilt = Quaternion.RotateTowards(m_stickTilt, wantedTilt, 90f * Time.deltaTime);
             if (m_stick != null)
             {
                 m_stick.localRotation = m_stickTilt;
@@ -1653,7 +1651,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         // wheels. One metre rolled turns a 0.1 m wheel by 1 / 0.1 rad ≈ 573°.
         if (!Fallen && moved.sqrMagnitude < 1f)
         {
-            m_spin = (m_spin + Vector3.Dot(moved, transform.forward) / 0.1f * (180f / (float)Math.PI)) % 360f;
+            m_spin = (m_spin + Vector3.Dot(moved, transform.forward) / 0.1f * Mathf.Rad2Deg) % 360f;
         }
 
         for (int i = 0; i < 4; i++)
@@ -1913,7 +1911,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             ScissorLiftPlugin.Log.LogInfo("Lift at " + Where() + ": " + m_rampBoxes.Count + " invisible ramps onto its folded deck ("
                                           + LiftDesign.Format(top) + " up, "
                                           + length.ToString("0.00", CultureInfo.InvariantCulture) + " m long, "
-                                          + 26f.ToString("0") + " degrees); gone while the deck is up or you build.");
+                                          + LiftDesign.RampDeg.ToString("0") + " degrees); gone while the deck is up or you build.");
         }
     }
 
@@ -1946,8 +1944,8 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
                           || Math.Abs(body.y - deckPose.y) > 0.15f
                           || Math.Abs(body.x) > 0.15f || Math.Abs(body.z) > 0.15f
                           || (!float.IsNaN(armsTop) && armsTop < deckUnder - 0.1f);
-        bool bad = h > 4f && s_highLogs < 2;
-        if (!mismatched && !bad)
+        bool reportHigh = h > 4f && s_highLogs < 2;
+        if (!mismatched && !reportHigh)
         {
             return;
         }
@@ -1994,10 +1992,10 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
     private void Report(float height)
     {
-        bool lowered = Math.Abs(height - Bottom) > 0.5f;
+        bool raised = Math.Abs(height - Bottom) > 0.5f;
         // The second report waits until the deck has moved more than 0.5 m away from the bottom,
         // so it shows a raised deck.
-        if (s_reports == 1 && !lowered)
+        if (s_reports == 1 && !raised)
         {
             m_reportAt = Time.time + 1f;
             return;
@@ -2061,10 +2059,10 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             m_baseVolume = Mathf.Clamp(z != null && z.m_maxVol > 0f ? z.m_maxVol : source.volume, 0.3f, 1f);
         }
 
-        float top = Math.Max(0.1f, ScissorLiftPlugin.LiftSpeed);
+        float topSpeed = Math.Max(0.1f, ScissorLiftPlugin.LiftSpeed);
         // The creak gets full volume at two thirds of lift speed and above, and fades by up to 1.5
         // a second, so starts and stops don't click.
-        float wanted = volume * m_baseVolume * Mathf.Clamp01(speed / top * 1.5f);
+        float wanted = volume * m_baseVolume * Mathf.Clamp01(speed / topSpeed * 1.5f);
         m_loopVolume = Mathf.MoveTowards(m_loopVolume, wanted, Time.deltaTime * 1.5f);
         if (m_loopVolume > 0.002f)
         {
@@ -2074,7 +2072,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             }
 
             m_loop.volume = m_loopVolume;
-            m_loop.pitch = 0.8f + 0.2f * Mathf.Clamp01(speed / top);
+            m_loop.pitch = 0.8f + 0.2f * Mathf.Clamp01(speed / topSpeed);
         }
         else if (m_loop.isPlaying)
         {
@@ -2093,16 +2091,16 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
     private void UpdateBeep(float v)
     {
         float volume = ScissorLiftPlugin.BeepVolumeValue;
-        bool driving = ScissorLiftPlugin.BeepWhileDriving;
+        bool beepWhileDriving = ScissorLiftPlugin.BeepWhileDriving;
         bool wheelCheck = ScissorLiftPlugin.BeepWheelOff;
-        if (Fallen || volume <= 0.001f || (!driving && !wheelCheck))
+        if (Fallen || volume <= 0.001f || (!beepWhileDriving && !wheelCheck))
         {
             SetBeepMode(0, 0f);
             return;
         }
 
-        float ground = new Vector2(m_rootVel.x, m_rootVel.z).magnitude;
-        bool rolling = ground > 0.03f || Math.Abs(v) > 0.02f || Driver != 0L;
+        float groundSpeed = new Vector2(m_rootVel.x, m_rootVel.z).magnitude;
+        bool rolling = groundSpeed > 0.03f || Math.Abs(v) > 0.02f || Driver != 0L;
         if (!rolling || !wheelCheck)
         {
             m_wheelOff = false;
@@ -2113,8 +2111,8 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             m_wheelOff = WheelOff(out m_wheelOffText);
         }
 
-        int mode = LiftDesign.BeepMode(driving, wheelCheck, ground, rolling, m_wheelOff);
-        SetBeepMode(mode, ground);
+        int mode = LiftDesign.BeepMode(beepWhileDriving, wheelCheck, groundSpeed, rolling, m_wheelOff);
+        SetBeepMode(mode, groundSpeed);
         if (mode == 0 || Time.time < m_nextBeep)
         {
             return;
@@ -2128,18 +2126,18 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             go.transform.SetParent(transform, false);
             go.transform.localPosition = new Vector3(0f, 0.4f, 0f);
             m_beep = go.AddComponent<AudioSource>();
-            AudioSource look = LiftLook.LoopSource;
-            if (look != null)
+            AudioSource source = LiftLook.LoopSource;
+            if (source != null)
             {
-                m_beep.outputAudioMixerGroup = look.outputAudioMixerGroup;
-                m_beep.rolloffMode = look.rolloffMode;
-                if (look.rolloffMode == AudioRolloffMode.Custom)
+                m_beep.outputAudioMixerGroup = source.outputAudioMixerGroup;
+                m_beep.rolloffMode = source.rolloffMode;
+                if (source.rolloffMode == AudioRolloffMode.Custom)
                 {
-                    m_beep.SetCustomCurve(AudioSourceCurveType.CustomRolloff, look.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
+                    m_beep.SetCustomCurve(AudioSourceCurveType.CustomRolloff, source.GetCustomCurve(AudioSourceCurveType.CustomRolloff));
                 }
 
-                m_beep.minDistance = look.minDistance;
-                m_beep.maxDistance = Math.Max(look.maxDistance, 30f);
+                m_beep.minDistance = source.minDistance;
+                m_beep.maxDistance = Math.Max(source.maxDistance, 30f);
             }
             else
             {
@@ -2157,7 +2155,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         m_beep.PlayOneShot(LiftLook.BeepClip(fast), volume);
     }
 
-    private void SetBeepMode(int mode, float ground)
+    private void SetBeepMode(int mode, float groundSpeed)
     {
         if (mode == m_beepMode)
         {
@@ -2179,7 +2177,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
         s_beepLogs++;
         string what = mode == 2 ? "beeps fast: " + m_wheelOffText
-            : mode == 1 ? "beeps: driving at " + ground.ToString("0.00", CultureInfo.InvariantCulture) + " m/s"
+            : mode == 1 ? "beeps: driving at " + groundSpeed.ToString("0.00", CultureInfo.InvariantCulture) + " m/s"
             : "stops beeping";
         ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + " " + what + ".");
     }
@@ -2194,7 +2192,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         System.Text.StringBuilder detail = new System.Text.StringBuilder();
         for (int w = 0; w < 4; w++)
         {
-            Vector3 stop = transform.TransformPoint(LiftDesign.WheelAt(w));
+            Vector3 contact = transform.TransformPoint(LiftDesign.WheelAt(w));
             float gap = float.PositiveInfinity;
             foreach (Vector3 feel in LiftDesign.WheelFeel)
             {
@@ -2221,7 +2219,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
                         continue;
                     }
 
-                    gap = Math.Min(gap, Math.Max(0f, stop.y - s_beepHits[i].point.y));
+                    gap = Math.Min(gap, Math.Max(0f, contact.y - s_beepHits[i].point.y));
                 }
             }
 
@@ -2307,8 +2305,8 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
             if (ScissorLiftPlugin.NeedsFuel)
             {
-                Player r = Player.m_localPlayer;
-                int carried = r != null ? r.GetInventory().CountItems(ScissorLiftPlugin.FuelSharedName) : 0;
+                Player p = Player.m_localPlayer;
+                int carried = p != null ? p.GetInventory().CountItems(ScissorLiftPlugin.FuelSharedName) : 0;
                 pump = pump + "\n[<color=yellow><b>$KEY_Use</b></color>] Put in " + ScissorLiftPlugin.FuelName + " ("
                        + LiftDesign.HaveText(carried, ChestFuelNear()) + ")";
                 pump += "\n[<color=yellow><b>$KEY_AltPlace + $KEY_Use</b></color>] Set the top height";
@@ -2691,15 +2689,15 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         int carried = p.GetInventory().CountItems(sharedName);
         List<NearbyChests.Stock> stocks = null;
         int haveInChests = 0;
-        int open = 0;
+        int inRange = 0;
         string why = "";
-        string fuelName = ScissorLiftPlugin.FuelPrefabName;
+        string fuelPrefab = ScissorLiftPlugin.FuelPrefabName;
         bool lookInChests = carried < room && ScissorLiftPlugin.ChestsForFuel;
         if (lookInChests)
         {
             try
             {
-                stocks = NearbyChests.Find(this, fuelName, sharedName, out open, out why);
+                stocks = NearbyChests.Find(this, fuelPrefab, sharedName, out inRange, out why);
             }
             catch (Exception e)
             {
@@ -2722,7 +2720,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         LiftDesign.SplitFuel(room, carried, haveInChests, out countFromHand, out countFromChests);
 
         int taken = 0;
-        int fromChest = 0;
+        int chestsUsed = 0;
         string chestNames = "";
         if (countFromHand + countFromChests > 0)
         {
@@ -2740,7 +2738,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             {
                 try
                 {
-                    taken = NearbyChests.Take(stocks, sharedName, countFromChests, out fromChest, out chestNames);
+                    taken = NearbyChests.Take(stocks, sharedName, countFromChests, out chestsUsed, out chestNames);
                 }
                 catch (Exception e)
                 {
@@ -2752,11 +2750,11 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         int count = countFromHand + taken;
         if (lookInChests && NearbyChests.LogPull())
         {
-            ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": " + taken + " " + fuelName + " from " + fromChest
-                + " chest" + (fromChest == 1 ? "" : "s") + " nearby" + (chestNames.Length > 0 ? " (" + chestNames + ")" : "")
+            ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": " + taken + " " + fuelPrefab + " from " + chestsUsed
+                + " chest" + (chestsUsed == 1 ? "" : "s") + " nearby" + (chestNames.Length > 0 ? " (" + chestNames + ")" : "")
                 + " and " + countFromHand + " carried, for a pump with room for " + room + "; AzuCraftyBoxes range "
-                + NearbyChests.Range.ToString("0.#", CultureInfo.InvariantCulture) + " m, " + open + " containers in range"
-                + (stocks != null ? ", " + stocks.Count + " may give " + fuelName + " (" + haveInChests + ")"
+                + NearbyChests.Range.ToString("0.#", CultureInfo.InvariantCulture) + " m, " + inRange + " containers in range"
+                + (stocks != null ? ", " + stocks.Count + " may give " + fuelPrefab + " (" + haveInChests + ")"
                     : "")
                 + (taken < countFromChests ? ", " + (countFromChests - taken) + " couldn't be taken" : "")
                 + (why.Length > 0 ? "; " + why : "") + ".");
@@ -2805,8 +2803,8 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
     private void Expect(int n)
     {
-        float burnt = LiftDesign.Expected(FuelNow, m_expectFuel, Time.time - m_expectAt);
-        m_expectFuel = Math.Min(ScissorLiftPlugin.FuelTank, burnt + n);
+        float counted = LiftDesign.Expected(FuelNow, m_expectFuel, Time.time - m_expectAt);
+        m_expectFuel = Math.Min(ScissorLiftPlugin.FuelTank, counted + n);
         m_expectAt = Time.time;
     }
 
@@ -2853,7 +2851,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         }
 
         string sharedName = ScissorLiftPlugin.FuelSharedName;
-        string fuelName = ScissorLiftPlugin.FuelPrefabName;
+        string fuelPrefab = ScissorLiftPlugin.FuelPrefabName;
         if (string.IsNullOrEmpty(sharedName))
         {
             return false;
@@ -2888,14 +2886,14 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         int carried = item != null ? 0 : p.GetInventory().CountItems(sharedName);
         List<NearbyChests.Stock> stocks = null;
         int haveInChests = 0;
-        int open = 0;
+        int inRange = 0;
         string why = "";
         if (item == null && carried <= 0 && LiftDesign.FuelRoom(before, ScissorLiftPlugin.FuelTank) > 0
             && ScissorLiftPlugin.ChestsForFuel)
         {
             try
             {
-                stocks = NearbyChests.Find(this, fuelName, sharedName, out open, out why);
+                stocks = NearbyChests.Find(this, fuelPrefab, sharedName, out inRange, out why);
             }
             catch (Exception e)
             {
@@ -2917,11 +2915,11 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         string chestName = "";
         if (source == LiftDesign.FuelSource.Chest)
         {
-            int fromChest = 0;
+            int chestsUsed = 0;
             int taken = 0;
             try
             {
-                taken = NearbyChests.Take(stocks, sharedName, 1, out fromChest, out chestName);
+                taken = NearbyChests.Take(stocks, sharedName, 1, out chestsUsed, out chestName);
             }
             catch (Exception e)
             {
@@ -2935,7 +2933,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         }
 
         string how = held ? "the use key held on its pump"
-            : item != null ? fuelName + " used on it from the hotbar" : "the use key on its pump";
+            : item != null ? fuelPrefab + " used on it from the hotbar" : "the use key on its pump";
         if (source == LiftDesign.FuelSource.Full)
         {
             RunMessage(p, "$msg_itsfull");
@@ -2964,10 +2962,10 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             if (s_fuelLogs < FuelLogs && !held)
             {
                 s_fuelLogs++;
-                ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": " + how + ", but there is no " + fuelName
+                ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": " + how + ", but there is no " + fuelPrefab
                     + " to put in (carried 0"
                     + (ScissorLiftPlugin.ChestsForFuel
-                        ? ", chests nearby: " + (stocks != null ? haveInChests + " may give it, " + open + " containers in range" : "not looked in")
+                        ? ", chests nearby: " + (stocks != null ? haveInChests + " may give it, " + inRange + " containers in range" : "not looked in")
                           + (why.Length > 0 ? "; " + why : "")
                         : ", chests nearby aren't used") + ").");
             }
@@ -3004,7 +3002,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         if (s_fuelLogs < FuelLogs)
         {
             s_fuelLogs++;
-            ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": 1 " + fuelName + " into its pump by " + how + ", from "
+            ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": 1 " + fuelPrefab + " into its pump by " + how + ", from "
                 + (source == LiftDesign.FuelSource.Chest ? "a chest nearby (" + chestName + ")"
                     : source == LiftDesign.FuelSource.Hotbar ? "the hotbar" : "what " + p.GetPlayerName() + " carries")
                 + ": " + FuelText(before) + " -> about " + FuelText(FuelCounted) + ", "
@@ -3034,7 +3032,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
 
     private string StationHoverText(float top, bool access)
     {
-        string fuel = ScissorLiftPlugin.FuelSharedName;
+        string sharedName = ScissorLiftPlugin.FuelSharedName;
         float fuelHere = FuelCounted;
         string key = "";
         int counted = 0;
@@ -3045,9 +3043,9 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
                 if (NearbyChests.FillAllUsable())
                 {
                     Player p = Player.m_localPlayer;
-                    int carried = p != null ? p.GetInventory().CountItems(fuel) : 0;
-                    int chest = ChestFuelNear();
-                    counted = Math.Min(LiftDesign.FuelRoom(fuelHere, ScissorLiftPlugin.FuelTank), carried + Math.Max(0, chest));
+                    int carried = p != null ? p.GetInventory().CountItems(sharedName) : 0;
+                    int inChests = ChestFuelNear();
+                    counted = Math.Min(LiftDesign.FuelRoom(fuelHere, ScissorLiftPlugin.FuelTank), carried + Math.Max(0, inChests));
                     key = NearbyChests.FillAllKey.ToString();
                 }
             }
@@ -3057,7 +3055,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
             }
         }
 
-        return LiftDesign.StationHover("Lift pump", fuel, fuelHere, ScissorLiftPlugin.FuelTank,
+        return LiftDesign.StationHover("Lift pump", sharedName, fuelHere, ScissorLiftPlugin.FuelTank,
             LiftDesign.PumpInfo(top, fuelHere, ScissorLiftPlugin.MetresPerFuel), access, key,
             counted);
     }
@@ -3157,14 +3155,14 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         float now = FuelNow;
         // The tank never goes past its size; anything beyond it is lost, so senders work out room
         // before taking items.
-        float top = Math.Min(tank, now + count);
-        Zdo.Set(KeyFuel, top);
+        float after = Math.Min(tank, now + count);
+        Zdo.Set(KeyFuel, after);
         m_fuelUsed = 0f;
         if (LogMore())
         {
             ScissorLiftPlugin.Log.LogInfo("Scissor lift at " + Where() + ": " + count + " " + ScissorLiftPlugin.FuelName
                                           + " put in its pump (" + now.ToString("0.##", CultureInfo.InvariantCulture)
-                                          + " -> " + top.ToString("0.##", CultureInfo.InvariantCulture) + " of "
+                                          + " -> " + after.ToString("0.##", CultureInfo.InvariantCulture) + " of "
                                           + tank + ").");
         }
     }
@@ -3727,34 +3725,34 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
         float level;
         float turnX;
         float turnZ;
-        string lift = Ground(next, yaw, out turnX, out turnZ, out level);
-        if (lift != null)
+        string why = Ground(next, yaw, out turnX, out turnZ, out level);
+        if (why != null)
         {
             under = WheelDetail();
         }
 
         Quaternion rot = transform.rotation;
-        if (lift == null)
+        if (why == null)
         {
             Quaternion heading = Quaternion.Euler(0f, yaw, 0f);
             Quaternion turned = Quaternion.FromToRotation(Vector3.up, heading * LiftDesign.GroundUp(turnX, turnZ)) * heading;
             rot = Quaternion.RotateTowards(transform.rotation, turned, 60f * dt);
             // The root's height follows the ground at 1.5 m/s at most, so bumps lift it smoothly.
             next.y = LiftDesign.Toward(pos.y, level, 1.5f * dt);
-            lift = Water(next);
+            why = Water(next);
         }
 
         string here;
-        if (lift == null && Obstacle(next, rot, h, out here))
+        if (why == null && Obstacle(next, rot, h, out here))
         {
-            lift = "something is in the way";
+            why = "something is in the way";
             under = here;
         }
 
-        if (lift != null)
+        if (why != null)
         {
             m_speed = 0f;
-            SayBlocked(lift, under, ours ? local : null);
+            SayBlocked(why, under, ours ? local : null);
             return 0f;
         }
 
@@ -4286,7 +4284,7 @@ public class Lift : MonoBehaviour, Hoverable, Interactable, TextReceiver, IDooda
     {
         // The camera follows the extra face object, so turning the lift doesn't take the player's
         // view with it.
-        return m_face != null ? (Component)m_face : this;
+        return m_face != null ? m_face : this;
     }
 
     public Vector3 GetPosition()

@@ -438,7 +438,8 @@ namespace ScissorLift
         // ground plus TopHeavy times the deck height. These fit the config texts: 24/13/7 degrees
         // at 2/4/8 m, and 3 m across at 50 degrees of steering.
         internal const float Wheelbase = 1.8f, TrackHalf = 0.94f, WeightBase = 0.08f;
-        private const float RampDeg = 26f, DriveBottom = 0.40f;
+        internal const float RampDeg = 26f;
+        private const float DriveBottom = 0.40f;
 
         // Tipping and falling
 
