@@ -15,8 +15,8 @@ namespace ScissorLift
     private const int PerRow = 6;
     private const float RowStep = 44f;
     private static GameObject s_root;
-    private static KeyHints s_for;
-    private static string s_shown;
+    private static KeyHints s_builtFor;
+    private static string s_shownKey;
     private static string s_rowsKey;
     private static List<List<KeyValuePair<string, string>>> s_rows;
     private static float s_nextLook;
@@ -58,7 +58,7 @@ namespace ScissorLift
           Hide();
           return;
         }
-        if (s_root == null || s_for != __instance || s_rowsKey != s_shown)
+        if (s_root == null || s_builtFor != __instance || s_rowsKey != s_shownKey)
           Build(__instance, s_rows, s_rowsKey);
         if (s_root != null && !s_root.activeSelf)
           s_root.SetActive(true);
@@ -197,8 +197,8 @@ namespace ScissorLift
             plateText.text = pair.Value;
         }
       }
-      s_for = kh;
-      s_shown = key;
+      s_builtFor = kh;
+      s_shownKey = key;
     }
 
     // The plate of a prefab: its one "Key" with a TMP_Text; the shown one.
@@ -227,7 +227,7 @@ namespace ScissorLift
       if (s_root != null)
         UnityEngine.Object.Destroy(s_root);
       s_root = null;
-      s_shown = null;
+      s_shownKey = null;
     }
   }
 }

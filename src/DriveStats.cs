@@ -46,11 +46,11 @@ namespace ScissorLift
       if (Time.time < s_next)
         return;
       s_next = Time.time + 60f;
-      int go = 0;
+      int letGo = 0;
       foreach (int n in s_letGo.Values)
-        go += n;
+        letGo += n;
       // Idle minutes log nothing and don't use up the 30-line cap.
-      if (s_up + s_down + s_keptUse + s_keptOther + s_ignored + go == 0)
+      if (s_up + s_down + s_keptUse + s_keptOther + s_ignored + letGo == 0)
         return;
       // Only the first 30 summaries are logged, but counts are still reset every minute.
       if (s_lines++ < 30)

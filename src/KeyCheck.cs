@@ -49,16 +49,16 @@ namespace ScissorLift
       string key = null;
       // The loaded plugin's live settings come first; the .cfg file on disk is read only when they
       // give no Alternate Interact Key.
-      BepInEx.Configuration.ConfigFile ini = info.Instance != null ? info.Instance.Config : null;
-      if (ini != null)
-        foreach (BepInEx.Configuration.ConfigDefinition d in ini.Keys)
+      BepInEx.Configuration.ConfigFile zenConfig = info.Instance != null ? info.Instance.Config : null;
+      if (zenConfig != null)
+        foreach (BepInEx.Configuration.ConfigDefinition d in zenConfig.Keys)
         {
           if (d.Section != "Input")
             continue;
           if (d.Key == "Alternate Interact Key")
-            key = ini[d].BoxedValue != null ? ini[d].BoxedValue.ToString() : null;
+            key = zenConfig[d].BoxedValue != null ? zenConfig[d].BoxedValue.ToString() : null;
           else if (d.Key == "Alternate Interact Use Shift+E")
-            s_zenShiftE = ini[d].BoxedValue != null ? ini[d].BoxedValue.ToString() : "";
+            s_zenShiftE = zenConfig[d].BoxedValue != null ? zenConfig[d].BoxedValue.ToString() : "";
         }
       if (key != null)
         s_zenFrom = "its settings";
@@ -237,14 +237,14 @@ namespace ScissorLift
         object b = e.Value;
         if (b == null)
           continue;
-        string text = null;
+        string actionPath = null;
         try
         {
-          System.Reflection.MethodInfo mGet = b.GetType().GetMethod("GetActionPath", new Type[] { typeof(bool) });
-          text = mGet != null ? mGet.Invoke(b, new object[] { true }) as string : null;
+          System.Reflection.MethodInfo getActionPath = b.GetType().GetMethod("GetActionPath", new Type[] { typeof(bool) });
+          actionPath = getActionPath != null ? getActionPath.Invoke(b, new object[] { true }) as string : null;
         }
         catch (Exception) { continue; }
-        if (!string.IsNullOrEmpty(text) && string.Equals(text, path, StringComparison.OrdinalIgnoreCase))
+        if (!string.IsNullOrEmpty(actionPath) && string.Equals(actionPath, path, StringComparison.OrdinalIgnoreCase))
           names.Add(e.Key as string);
       }
       // Ordinal sort keeps the logged list in the same order every session.

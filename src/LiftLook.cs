@@ -159,7 +159,7 @@ namespace ScissorLift
                 if (mat == null) return;
                 MakeAll(mat);
 
-                UnityEngine.GameObject prefab = ZNetScene.instance.GetPrefab("sylero_ScissorLift");
+                UnityEngine.GameObject prefab = ZNetScene.instance.GetPrefab(ScissorLiftPlugin.PiecePrefabName);
                 if (prefab != null) Dress(prefab.transform);
 
                 ScissorLiftPlugin.Log.LogInfo("Lift look: " + mat.name + " ("
@@ -337,7 +337,6 @@ namespace ScissorLift
             baseGo.transform.SetParent(root, false);
             LiftShape wood = new LiftShape();
             LiftShape iron = new LiftShape();
-            LiftShape other = new LiftShape();
             LiftDesign.BuildBase(wood, iron);
             AddPart(baseGo.transform, "base_wood", wood, Wood);
             AddPart(baseGo.transform, "base_iron", iron, Iron);
@@ -391,11 +390,11 @@ namespace ScissorLift
 
             // The drive lever's pedestal, fixed with the deck; the stick is separate so
             // only it moves.
-            other = new LiftShape();
-            iron = new LiftShape();
-            LiftDesign.BuildDrivePedestal(other, iron);
-            AddPart(deck.transform, "drive_wood", other, Wood);
-            AddPart(deck.transform, "drive_iron", iron, Iron);
+            LiftShape driveWood = new LiftShape();
+            LiftShape driveIron = new LiftShape();
+            LiftDesign.BuildDrivePedestal(driveWood, driveIron);
+            AddPart(deck.transform, "drive_wood", driveWood, Wood);
+            AddPart(deck.transform, "drive_iron", driveIron, Iron);
 
             UnityEngine.GameObject stick = new UnityEngine.GameObject(StickName) { layer = layer };
             stick.transform.SetParent(deck.transform, false);
@@ -484,11 +483,11 @@ namespace ScissorLift
             UnityEngine.GameObject gleverObj = new UnityEngine.GameObject(GroundLeverName) { layer = layer };
             gleverObj.transform.SetParent(groundPost.transform, false);
             gleverObj.transform.localPosition = LiftDesign.GroundLeverPivot;
-            other = new LiftShape();
-            iron = new LiftShape();
-            LiftDesign.BuildLever(other, iron);
-            AddPart(gleverObj.transform, "glever_wood", other, Wood);
-            AddPart(gleverObj.transform, "glever_iron", iron, Iron);
+            LiftShape gleverWood = new LiftShape();
+            LiftShape gleverIron = new LiftShape();
+            LiftDesign.BuildLever(gleverWood, gleverIron);
+            AddPart(gleverObj.transform, "glever_wood", gleverWood, Wood);
+            AddPart(gleverObj.transform, "glever_iron", gleverIron, Iron);
 
             // The hoses between pump and rams.
             UnityEngine.GameObject hoses = new UnityEngine.GameObject(HosesName) { layer = layer };
@@ -500,11 +499,10 @@ namespace ScissorLift
             AddPart(hoses.transform, "hoses_iron", hoseIron, Iron);
 
             // The rams: bronze tanks and steel pistons, parked lowest.
-            LiftShape ramWood = new LiftShape();
+            LiftShape ramBronze = new LiftShape();
             LiftShape ramSteel = new LiftShape();
-            LiftDesign.BuildRams(ramWood, ramSteel, lowest, stages);
-            // Despite its name, ramWood holds the tanks, which wear bronze.
-            AddPart(root, RamsBronzeName, ramWood, Bronze);
+            LiftDesign.BuildRams(ramBronze, ramSteel, lowest, stages);
+            AddPart(root, RamsBronzeName, ramBronze, Bronze);
             AddPart(root, RamsSteelName, ramSteel, Steel);
 
             // Four wheels, each a joint at its hub carrying its steel axle, and a spinning
@@ -515,11 +513,11 @@ namespace ScissorLift
                 wheelJoint.layer = layer;
                 wheelJoint.transform.SetParent(root, false);
                 wheelJoint.transform.localPosition = LiftDesign.HubAt(i);
-                LiftShape steelWheel = new LiftShape();
+                LiftShape axleSteel = new LiftShape();
                 // Which side the axle points to comes from the sign of the wheel's x: positive
                 // gives 1, anything else -1.
-                LiftDesign.BuildAxle(steelWheel, LiftDesign.WheelAt(i).x > 0f ? 1 : -1);
-                AddPart(wheelJoint.transform, "axle_steel", steelWheel, Steel);
+                LiftDesign.BuildAxle(axleSteel, LiftDesign.WheelAt(i).x > 0f ? 1 : -1);
+                AddPart(wheelJoint.transform, "axle_steel", axleSteel, Steel);
 
                 UnityEngine.GameObject spinner = new UnityEngine.GameObject(SpinName) { layer = layer };
                 spinner.transform.SetParent(wheelJoint.transform, false);

@@ -48,14 +48,14 @@ namespace ScissorLift
         {
             Vector3 center = (min + max) * 0.5f;
             Vector3 size = max - min;
-            Vector3 halfX = size * 0.5f;
+            Vector3 half = size * 0.5f;
             // Ties go to x first, then z over y, so a cube always takes the first branch.
-            if (halfX.x >= halfX.y && halfX.x >= halfX.z)
-                Box(center, Vector3.right, Vector3.up, Vector3.forward, halfX.x, halfX.y, halfX.z, uScale, vScale, uOffset);
-            else if (halfX.z >= halfX.y)
-                Box(center, Vector3.forward, Vector3.up, Vector3.left, halfX.z, halfX.y, halfX.x, uScale, vScale, uOffset);
+            if (half.x >= half.y && half.x >= half.z)
+                Box(center, Vector3.right, Vector3.up, Vector3.forward, half.x, half.y, half.z, uScale, vScale, uOffset);
+            else if (half.z >= half.y)
+                Box(center, Vector3.forward, Vector3.up, Vector3.left, half.z, half.y, half.x, uScale, vScale, uOffset);
             else
-                Box(center, Vector3.up, Vector3.forward, Vector3.right, halfX.y, halfX.z, halfX.x, uScale, vScale, uOffset);
+                Box(center, Vector3.up, Vector3.forward, Vector3.right, half.y, half.z, half.x, uScale, vScale, uOffset);
         }
 
         // One box face: outward normal n, tangent axes u (extent hu) and v (extent hv) so the quad UVs tile a caller-chosen
@@ -93,20 +93,20 @@ namespace ScissorLift
             d /= dLen;
             Vector3 crossSection = Vector3.Cross(across, d).normalized;
 
-            List<Vector3> prev = new List<Vector3>();
-            List<Vector3> prevDir = new List<Vector3>();
-            List<float> prevAlong = new List<float>();
+            List<Vector3> outline = new List<Vector3>();
+            List<Vector3> outlineDir = new List<Vector3>();
+            List<float> outlineAlong = new List<float>();
 
             // Outline: the half circle around b, then the half circle around a.
             for (int e = 0; e <= seg; e++)
             {
                 // seg must be at least 1; 0 divides by zero. rot sweeps -90 to +90 degrees, so
-                // this half circle bulges past b, and prevAlong runs dLen, dLen + r, dLen.
+                // this half circle bulges past b, and outlineAlong runs dLen, dLen + r, dLen.
                 float rot = -Mathf.PI * 0.5f + Mathf.PI * e / seg;
                 Vector3 direction = d * Mathf.Cos(rot) + crossSection * Mathf.Sin(rot);
-                prev.Add(b + direction * r);
-                prevDir.Add(direction);
-                prevAlong.Add(dLen + r * Mathf.Cos(rot));
+                outline.Add(b + direction * r);
+                outlineDir.Add(direction);
+                outlineAlong.Add(dLen + r * Mathf.Cos(rot));
             }
             for (int e = 0; e <= seg; e++)
             {
@@ -115,28 +115,28 @@ namespace ScissorLift
                 // adjacency. The wrap-around index closes the opposite straight edge.
                 float rot = Mathf.PI * 0.5f + Mathf.PI * e / seg;
                 Vector3 direction = d * Mathf.Cos(rot) + crossSection * Mathf.Sin(rot);
-                prev.Add(a + direction * r);
-                prevDir.Add(direction);
-                prevAlong.Add(r * Mathf.Cos(rot));
+                outline.Add(a + direction * r);
+                outlineDir.Add(direction);
+                outlineAlong.Add(r * Mathf.Cos(rot));
             }
 
             // Each half circle adds seg + 1 points, so ringCount = 2 * seg + 2.
-            int ringCount = prev.Count;
+            int ringCount = outline.Count;
 
             // Two flat side faces at -halfWidth and +halfWidth, each a triangle fan around the bar's midpoint.
-            Vector3 end = (a + b) * 0.5f;
+            Vector3 mid = (a + b) * 0.5f;
             for (int s = -1; s <= 1; s += 2)
             {
                 Vector3 n = across * s;
-                Vector3 offsetCorner = across * (halfWidth * s);
-                int center = Add(end + offsetCorner, n, new Vector2(uOffset + dLen * 0.5f * uScale, 0.5f));
+                Vector3 sideOffset = across * (halfWidth * s);
+                int center = Add(mid + sideOffset, n, new Vector2(uOffset + dLen * 0.5f * uScale, 0.5f));
                 int start = V.Count;
                 for (int e = 0; e < ringCount; e++)
                 {
                     // The offset along crossSection lies in -r..r, so this V coordinate stays in
                     // 0.05..0.95.
-                    float u = 0.5f + Vector3.Dot(prev[e] - end, crossSection) / (2 * r) * 0.9f;
-                    Add(prev[e] + offsetCorner, n, new Vector2(uOffset + prevAlong[e] * uScale, u));
+                    float v = 0.5f + Vector3.Dot(outline[e] - mid, crossSection) / (2 * r) * 0.9f;
+                    Add(outline[e] + sideOffset, n, new Vector2(uOffset + outlineAlong[e] * uScale, v));
                 }
                 for (int e = 0; e < ringCount; e++)
                     Tri(center, start + e, start + (e + 1) % ringCount);
@@ -148,8 +148,8 @@ namespace ScissorLift
             {
                 // Wall vertices are interleaved: index sideStart + 2e sits at -halfWidth, and the
                 // next index sits at +halfWidth. The indices in the quad loop rely on this layout.
-                Add(prev[e] - across * halfWidth, prevDir[e], new Vector2(uOffset + prevAlong[e] * uScale, 0.0f));
-                Add(prev[e] + across * halfWidth, prevDir[e], new Vector2(uOffset + prevAlong[e] * uScale, 0.25f));
+                Add(outline[e] - across * halfWidth, outlineDir[e], new Vector2(uOffset + outlineAlong[e] * uScale, 0.0f));
+                Add(outline[e] + across * halfWidth, outlineDir[e], new Vector2(uOffset + outlineAlong[e] * uScale, 0.25f));
             }
 
             // One quad between each pair of neighbouring outline points.

@@ -38,7 +38,7 @@ namespace ScissorLift
         /// This name stands in for a crafting station's when the yml is asked whether fuel may be
         /// pulled for the lift.
         /// </summary>
-        private const string LiftPrefab = "sylero_ScissorLift";
+        private const string LiftPrefab = ScissorLiftPlugin.PiecePrefabName;
         private const string NoChests = "no chests in range";
         private const string FillAllNone = "Its fill-all key isn't there, so the pump never fills all at once.";
 
@@ -140,7 +140,7 @@ namespace ScissorLift
 
                 if (asm == null)
                 {
-                    s_why = "AzuCraftyBoxes isn't installed";
+                    s_why = NotInstalled;
                     return;
                 }
 

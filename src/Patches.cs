@@ -69,12 +69,12 @@ namespace ScissorLift
 
                 // Now is true only inside the local player's Update this frame, so the press is
                 // tied to that update.
-                bool inUse = UseContext.Now;
+                bool inPlayerUpdate = UseContext.Now;
                 bool useDown = ZInput.GetButtonDown("Use") || ZInput.GetButtonDown("JoyUse");
                 bool deckUp = ScissorLiftPlugin.DeckUpHeld();
                 bool deckDown = ScissorLiftPlugin.DeckDownHeld();
 
-                if (LiftDesign.KeepStick(ScissorLiftPlugin.DeckKeysOn, deckUp, deckDown, inUse, useDown))
+                if (LiftDesign.KeepStick(ScissorLiftPlugin.DeckKeysOn, deckUp, deckDown, inPlayerUpdate, useDown))
                 {
                     string keyName = KeyCheck.UsePressName(useDown);
                     DriveStats.Kept(useDown);
@@ -86,7 +86,7 @@ namespace ScissorLift
                     return false;
                 }
 
-                LastCause = Cause(inUse, useDown);
+                LastCause = Cause(inPlayerUpdate, useDown);
                 DriveStats.LetGo(LastCause);
                 if (s_letGo++ < 10) ScissorLiftPlugin.Log.LogInfo("Driving a lift: the game lets go of the stick (" + LastCause
                     + "; deck keys " + (ScissorLiftPlugin.DeckKeysOn ? "on" : "off") + ", deck up key held " + deckUp + ", deck down key held " + deckDown + ").");
@@ -103,9 +103,9 @@ namespace ScissorLift
 
         // Why the stick comes undone: a use press during the player's update, a held jump or attack, the game's physics step,
         // or else the game or another mod.
-        private static string Cause(bool inUse, bool useDown)
+        private static string Cause(bool inPlayerUpdate, bool useDown)
         {
-            if (inUse)
+            if (inPlayerUpdate)
             {
                 return "a use press: " + KeyCheck.UsePressName(useDown);
             }

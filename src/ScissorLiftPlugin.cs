@@ -212,21 +212,21 @@ namespace ScissorLift
                 {
                     return 0.2f;
                 }
-                float sw = -1f;
-                float fp = -1f;
+                float smelterRepeat = -1f;
+                float firePitRepeat = -1f;
                 try
                 {
-                    GameObject gs = ZNetScene.instance.GetPrefab("smelter");
-                    Smelter sm = gs != null ? gs.GetComponent<Smelter>() : null;
-                    if (sm != null && sm.m_addWoodSwitch != null)
+                    GameObject smelterPrefab = ZNetScene.instance.GetPrefab("smelter");
+                    Smelter smelter = smelterPrefab != null ? smelterPrefab.GetComponent<Smelter>() : null;
+                    if (smelter != null && smelter.m_addWoodSwitch != null)
                     {
-                        sw = sm.m_addWoodSwitch.m_holdRepeatInterval;
+                        smelterRepeat = smelter.m_addWoodSwitch.m_holdRepeatInterval;
                     }
-                    GameObject gf = ZNetScene.instance.GetPrefab("fire_pit");
-                    Fireplace fpl = gf != null ? gf.GetComponent<Fireplace>() : null;
-                    if (fpl != null)
+                    GameObject firePitPrefab = ZNetScene.instance.GetPrefab("fire_pit");
+                    Fireplace firePit = firePitPrefab != null ? firePitPrefab.GetComponent<Fireplace>() : null;
+                    if (firePit != null)
                     {
-                        fp = fpl.m_holdRepeatInterval;
+                        firePitRepeat = firePit.m_holdRepeatInterval;
                     }
                 }
                 catch (Exception e)
@@ -235,13 +235,13 @@ namespace ScissorLift
                 }
                 // The smelter's switch interval wins over the fire pit's; -1 marks a source that
                 // couldn't be read.
-                s_repeat = LiftDesign.RepeatInterval(sw, fp);
+                s_repeat = LiftDesign.RepeatInterval(smelterRepeat, firePitRepeat);
                 // Names the source the same way for the log: smelter first, then fire pit, else
                 // the held-key pace.
-                s_repeatFrom = sw > 0f ? "the smelter's fuel switch" : (fp > 0f ? "the fire pit" : "the game's held-key pace");
+                s_repeatFrom = smelterRepeat > 0f ? "the smelter's fuel switch" : (firePitRepeat > 0f ? "the fire pit" : "the game's held-key pace");
                 Log.LogInfo("Lift pumps: holding the use key adds fuel every " + s_repeat.ToString("0.###", CultureInfo.InvariantCulture)
-                    + " s (" + s_repeatFrom + "; smelter " + sw.ToString("0.###", CultureInfo.InvariantCulture)
-                    + ", fire pit " + fp.ToString("0.###", CultureInfo.InvariantCulture) + ").");
+                    + " s (" + s_repeatFrom + "; smelter " + smelterRepeat.ToString("0.###", CultureInfo.InvariantCulture)
+                    + ", fire pit " + firePitRepeat.ToString("0.###", CultureInfo.InvariantCulture) + ").");
                 return s_repeat;
             }
         }
@@ -904,13 +904,13 @@ namespace ScissorLift
             string[] parts = (recipe ?? "").Split(',');
             foreach (string part in parts)
             {
-                string[] two = part.Split(':');
+                string[] nameAndAmount = part.Split(':');
                 int amount;
                 // A part needs exactly one colon, a whole amount above 0 and a name; anything else
                 // is skipped, so "Wood:0" or "Iron" add nothing.
-                if (two.Length == 2 && int.TryParse(two[1].Trim(), out amount) && amount > 0 && two[0].Trim().Length != 0)
+                if (nameAndAmount.Length == 2 && int.TryParse(nameAndAmount[1].Trim(), out amount) && amount > 0 && nameAndAmount[0].Trim().Length != 0)
                 {
-                    result.Add(new KeyValuePair<string, int>(two[0].Trim(), amount));
+                    result.Add(new KeyValuePair<string, int>(nameAndAmount[0].Trim(), amount));
                 }
             }
             return result;
